@@ -1,0 +1,7 @@
+namespace ConnectIntegrationHub.WebService.Common
+{
+    public class StateCodes
+    {
+        public const int Active                = 0;
+    }
+}
