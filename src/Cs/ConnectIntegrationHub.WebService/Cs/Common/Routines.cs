@@ -13,7 +13,7 @@ using Microsoft.Xrm.Sdk.Client;
 
 namespace ConnectIntegrationHub.WebService.Common
 {
-    public class Routines
+    public static class Routines
     {
         public const int baseYear = 2000;
 
@@ -114,7 +114,7 @@ namespace ConnectIntegrationHub.WebService.Common
             return retVal;
         } // getOptionSetText
 
-        public static string getAttributeString(Entity entity, string fieldName)
+        public static string getAttributeString(this Entity entity, string fieldName)
         {
             string value = String.Empty;
 
@@ -126,7 +126,7 @@ namespace ConnectIntegrationHub.WebService.Common
             return value;
         } // getAttributeString
 
-        public static EntityReference getAttributeEntityReference(Entity entity, string fieldName)
+        public static EntityReference getAttributeEntityReference(this Entity entity, string fieldName)
         {
             EntityReference value = null;
 
@@ -138,7 +138,7 @@ namespace ConnectIntegrationHub.WebService.Common
             return value;
         } // getAttributeEntityReference
 
-        public static bool getAttributeBoolean(Entity entity, string fieldName)
+        public static bool getAttributeBoolean(this Entity entity, string fieldName)
         {
             bool value = false;
 
@@ -156,7 +156,7 @@ namespace ConnectIntegrationHub.WebService.Common
             return value;
         } // getAttributeBoolean
 
-        public static int? getAttributeInteger(Entity entity, string fieldName)
+        public static int? getAttributeInteger(this Entity entity, string fieldName)
         {
             int? value = null;
 
@@ -210,7 +210,7 @@ namespace ConnectIntegrationHub.WebService.Common
             return value;
         } // getAttributeDecimal
 
-        public static int? getAttributeOptionSetInteger(Entity entity, string fieldName)
+        public static int? getAttributeOptionSetInteger(this Entity entity, string fieldName)
         {
             int? value = null;
 
