@@ -154,14 +154,14 @@ namespace ConnectIntegrationHub.WebService
                 foreach (DeploymentEntity entity in deploymentSynchronizationEntities.OrderByDescending(p => p.Order))
                 {
                     
-                    createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataClearStartedMessage + " - " + entity);
+                    createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataClearStartedMessage + " - " + entity.Name);
                     foreach (Entity record in getEntityData(destinationEnvironment.Service, entity.Name))
                     {
                         try { destinationEnvironment.Service.Delete(entity.Name, record.Id); }
                         catch { }
                     }
 
-                    createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataClearCompletedMessage + " - " + entity);
+                    createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataClearCompletedMessage + " - " + entity.Name);
 
                 }
             }
@@ -262,7 +262,7 @@ namespace ConnectIntegrationHub.WebService
             IOrganizationService destinationService = destinationConfiguration.Service;
 
             string[] prefixes = deploymentSyncronization.Prefixes.Split(',');
-            string[] excludedAttributes = deploymentEntity.ExcludedAttributes.Split(',');
+            string[] excludedAttributes = deploymentEntity.ExcludedAttributes.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
             try
             {

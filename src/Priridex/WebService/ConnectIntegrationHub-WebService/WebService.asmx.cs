@@ -38,7 +38,7 @@ namespace ConnectIntegrationHub.WebService
         public void processDeploymentSynchronization(string deploymentSynchronizationId)
         {
             if (!deploymentSynchronizationId.IsNullOrEmpty())
-                Service.processDeploymentSynchronization(new Guid(deploymentSynchronizationId));
+                new Service(true).processDeploymentSynchronization(new Guid(deploymentSynchronizationId));
         }
 
         [WebMethod(true)]

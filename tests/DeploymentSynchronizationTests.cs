@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+using ICSharpCode.SharpZipLib.Zip;
+using Microsoft.Crm.Sdk.Messages;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+using Xunit;
+
+namespace ConnectIntegrationHub.WebService.Tests
+{
+    public class DeploymentSynchronizationTests
+    {
+        private static readonly string[] Messages =
+        {
+            "deploymentstarted", "deploymentcompleted", "solutionexportstarted", "solutionexportcompleted",
+            "solutionimportstarted", "solutionimportcompleted", "dataclearstarted", "dataclearcompleted",
+            "datacopystarted", "datacopycompleted", "sitemapstarted", "sitemapcompleted"
+        };
+
+        private readonly IOrganizationService configuration = Host.organization(Host.ConfigurationOrganizationUri);
+        private readonly string sourceUri = "http://source" + Guid.NewGuid().ToString("N") + ".local";
+        private readonly string destinationUri = "http://destination" + Guid.NewGuid().ToString("N") + ".local";
+        private readonly byte[] solutionA = zip(
+            "solution.xml", "<ImportExportXml><SolutionManifest><UniqueName>A</UniqueName></SolutionManifest></ImportExportXml>",
+            "customizations.xml", "<ImportExportXml><Entities></Entities><EntityMaps></EntityMaps></ImportExportXml>");
+
+        private IOrganizationService source { get { return Host.organization(sourceUri); } }
+        private IOrganizationService destination { get { return Host.organization(destinationUri); } }
+
+        private static byte[] zip(params string[] namesAndTexts)
+        {
+            MemoryStream stream = new MemoryStream();
+
+            using (ZipOutputStream zipStream = new ZipOutputStream(stream))
+            {
+                for (int index = 0; index < namesAndTexts.Length; index += 2)
+                {
+                    zipStream.PutNextEntry(new ZipEntry(namesAndTexts[index]));
+                    byte[] text = Encoding.UTF8.GetBytes(namesAndTexts[index + 1]);
+                    zipStream.Write(text, 0, text.Length);
+                }
+            }
+            return stream.ToArray();
+        }
+
+        private static Entity[] records(IOrganizationService service, string entityName)
+        {
+            QueryExpression query = new QueryExpression(entityName);
+            query.ColumnSet.AllColumns = true;
+            return service.RetrieveMultiple(query).Entities.ToArray();
+        }
+
+        private Guid configurationRecord(string organizationUri, int installationType)
+        {
+            return configuration.create("solnerel_deploymentconfiguration", "solnerel_name", organizationUri,
+                "solnerel_installationtype", new OptionSetValue(installationType), "solnerel_organizationuri", organizationUri,
+                "solnerel_applicationid", Guid.NewGuid().ToString(), "solnerel_username", "user", "solnerel_password", "password");
+        }
+
+        // A synchronization from the source to the (online) destination, with each message its own name
+        private Guid synchronization(params object[] attributes)
+        {
+            Entity synchronization = new Entity("solnerel_deploymentsynchronization");
+            synchronization.Attributes.Add("solnerel_order", 1);
+            synchronization.Attributes.Add("solnerel_sourcedeploymentconfigurationid", new EntityReference("solnerel_deploymentconfiguration", configurationRecord(sourceUri, 1)));
+            synchronization.Attributes.Add("solnerel_destinationdeploymentconfiguratid", new EntityReference("solnerel_deploymentconfiguration", configurationRecord(destinationUri, 2)));
+            synchronization.Attributes.Add("solnerel_prefixes", "new_");
+            foreach (string message in Messages)
+            {
+                synchronization.Attributes.Add("solnerel_" + message + "message", message);
+            }
+            for (int index = 0; index < attributes.Length; index += 2)
+            {
+                synchronization.Attributes.Add((string)attributes[index], attributes[index + 1]);
+            }
+            return configuration.Create(synchronization);
+        }
+
+        private Entity[] process(Guid synchronizationId)
+        {
+            Host.post("processDeploymentSynchronization", new NameValueCollection { { "deploymentSynchronizationId", synchronizationId.ToString() } });
+            return records(source, "solnerel_deploymentsynchronizationlog").OrderBy(log => (int)log.Attributes["solnerel_order"]).ToArray();
+        }
+
+        [Fact]
+        public void deploysTheSolutionsAndCopiesTheEntities()
+        {
+            source.Execute(new ImportSolutionRequest { CustomizationFile = solutionA });
+            Guid synchronizationId = synchronization("solnerel_solutions", "A,Missing", "solnerel_clear", true);
+            EntityReference synchronizationReference = new EntityReference("solnerel_deploymentsynchronization", synchronizationId);
+            configuration.create("solnerel_deploymententity", "solnerel_order", 1, "solnerel_deploymentsynchronizationid", synchronizationReference,
+                "solnerel_name", "new_thing", "solnerel_excludedattributes", "new_secret", "solnerel_action", new OptionSetValue(1));
+            configuration.create("solnerel_deploymententity", "solnerel_order", 2, "solnerel_deploymentsynchronizationid", synchronizationReference,
+                "solnerel_name", "new_other", "solnerel_action", new OptionSetValue(2));
+            Guid thing = source.create("new_thing", "new_name", "thing", "new_secret", "hidden", "description", "not prefixed");
+            Guid other = source.create("new_other", "new_name", "updated");
+            Guid cleared = destination.create("new_thing", "new_name", "cleared");
+            destination.Create(new Entity("new_other") { Id = other, Attributes = { { "new_name", "old" }, { "new_kept", "kept" }, { "statecode", new OptionSetValue(1) } } });
+
+            Entity[] logs = process(synchronizationId);
+
+            Assert.Equal(solutionA, ((ExportSolutionResponse)destination.Execute(new ExportSolutionRequest { SolutionName = "A" })).ExportSolutionFile);
+            Assert.Equal(new[]
+            {
+                "deploymentstarted", "solutionexportstarted - A", "solutionexportcompleted - A", "solutionimportstarted - A", "solutionimportcompleted - A",
+                "solutionexportstarted - Missing", "dataclearstarted - new_other", "dataclearcompleted - new_other", "dataclearstarted - new_thing",
+                "dataclearcompleted - new_thing", "datacopystarted - new_thing", "datacopycompleted - new_thing", "datacopystarted - new_other",
+                "datacopycompleted - new_other", "deploymentcompleted"
+            }, logs.Select(log => (string)log.Attributes["solnerel_name"]));
+            Assert.Equal(Enumerable.Range(1, 15), logs.Select(log => (int)log.Attributes["solnerel_order"]));
+            Assert.All(logs, log => Assert.Equal(Host.UserAgent, log.Attributes["solnerel_useragent"]));
+            Assert.All(logs, log => Assert.Equal(synchronizationId, ((EntityReference)log.Attributes["solnerel_developmentsynchronizationid"]).Id));
+            Entity[] attachments = records(source, "annotation");
+            Assert.Equal(new[] { logs[2].Id, logs[4].Id }, attachments.Select(attachment => ((EntityReference)attachment.Attributes["objectid"]).Id));
+            Assert.All(attachments, attachment => Assert.Equal(Convert.ToBase64String(solutionA), attachment.Attributes["documentbody"]));
+
+            Entity copied = Assert.Single(records(destination, "new_thing"));
+            Assert.Equal(thing, copied.Id);
+            Assert.Equal(new[] { "new_name", "statecode" }, copied.Attributes.Select(attribute => attribute.Key).OrderBy(key => key));
+            Assert.DoesNotContain(cleared, records(destination, "new_thing").Select(record => record.Id));
+            Entity updated = records(destination, "new_other").Single(record => record.Id == other);
+            Assert.Equal("updated", updated.Attributes["new_name"]);
+            Assert.Equal("kept", updated.Attributes["new_kept"]);
+        }
+
+        [Fact]
+        public void anEmptyIdDoesNothing()
+        {
+            Assert.Null(Host.post("processDeploymentSynchronization", new NameValueCollection { { "deploymentSynchronizationId", "" } }));
+        }
+    }
+}
