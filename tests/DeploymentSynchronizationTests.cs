@@ -128,6 +128,28 @@ namespace ConnectIntegrationHub.WebService.Tests
         }
 
         [Fact]
+        public void putsTheSiteMapIntoTheImportedSolution()
+        {
+            source.Execute(new ImportSolutionRequest { CustomizationFile = solutionA });
+            Guid synchronizationId = synchronization("solnerel_solutions", "A", "solnerel_includesitemap", true, "solnerel_sitemap", "<SiteMap>Areas</SiteMap>");
+
+            Entity[] logs = process(synchronizationId);
+
+            byte[] imported = ((ExportSolutionResponse)destination.Execute(new ExportSolutionRequest { SolutionName = "A" })).ExportSolutionFile;
+            using (ZipFile zipFile = new ZipFile(new MemoryStream(imported)))
+            {
+                Assert.Equal(new[] { "customizations.xml", "solution.xml" }, zipFile.Cast<ZipEntry>().Select(entry => entry.Name).OrderBy(name => name));
+                string customizations = new StreamReader(zipFile.GetInputStream(zipFile.GetEntry("customizations.xml"))).ReadToEnd();
+                Assert.Equal("<ImportExportXml><Entities></Entities><SiteMap>Areas</SiteMap>\r\r<EntityMaps></EntityMaps></ImportExportXml>", customizations);
+            }
+            Assert.Equal(new[]
+            {
+                "deploymentstarted", "solutionexportstarted - A", "solutionexportcompleted - A", "sitemapstarted - A", "sitemapcompleted - A",
+                "solutionimportstarted - A", "solutionimportcompleted - A", "deploymentcompleted"
+            }, logs.Select(log => (string)log.Attributes["solnerel_name"]));
+        }
+
+        [Fact]
         public void anEmptyIdDoesNothing()
         {
             Assert.Null(Host.post("processDeploymentSynchronization", new NameValueCollection { { "deploymentSynchronizationId", "" } }));

@@ -84,7 +84,7 @@ namespace ConnectIntegrationHub.WebService
                     if (deploymentSyncronization.IncludeSiteMap)
                     {
                         string path = Routines.getDirectory(Guid.NewGuid().ToString());
-                        string fileName = path + solution + ".zip";
+                        string fileName = path.TrimEnd(Path.DirectorySeparatorChar) + ".zip";
 
                         createDevelopmentSyncronizationLog(
                             sourceEnvironment,
@@ -121,6 +121,7 @@ namespace ConnectIntegrationHub.WebService
                         try
                         {
                             Directory.Delete(path, true); 
+                            File.Delete(fileName);
                         }
                         catch { }
 

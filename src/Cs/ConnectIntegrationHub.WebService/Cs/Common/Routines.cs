@@ -230,7 +230,7 @@ namespace ConnectIntegrationHub.WebService.Common
 
         public static string getDirectory(string folderName)
         {
-            string cacheDirectory = AppDomain.CurrentDomain.BaseDirectory + folderName + @"\";
+            string cacheDirectory = AppDomain.CurrentDomain.BaseDirectory + folderName + Path.DirectorySeparatorChar;
 
             if (!Directory.Exists(cacheDirectory))
             {

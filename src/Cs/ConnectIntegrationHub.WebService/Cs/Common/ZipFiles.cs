@@ -77,7 +77,7 @@ namespace ConnectIntegrationHub.WebService.Common
             ZipOutputStream zipStream = new ZipOutputStream(fileStreamOut);
             zipStream.SetLevel(3);
 
-            int folderOffset = folderName.Length + (folderName.EndsWith("\\") ? 0 : 1);
+            int folderOffset = folderName.Length + (folderName.EndsWith(Path.DirectorySeparatorChar.ToString()) ? 0 : 1);
             compress(folderName, zipStream, folderOffset);
 
             zipStream.IsStreamOwner = true;
