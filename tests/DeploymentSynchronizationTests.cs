@@ -2,7 +2,6 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
-using System.Text;
 
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Crm.Sdk.Messages;
@@ -24,28 +23,12 @@ namespace ConnectIntegrationHub.WebService.Tests
         private readonly IOrganizationService configuration = Host.organization(Host.ConfigurationOrganizationUri);
         private readonly string sourceUri = "http://source" + Guid.NewGuid().ToString("N") + ".local";
         private readonly string destinationUri = "http://destination" + Guid.NewGuid().ToString("N") + ".local";
-        private readonly byte[] solutionA = zip(
+        private readonly byte[] solutionA = Host.zip(
             "solution.xml", "<ImportExportXml><SolutionManifest><UniqueName>A</UniqueName></SolutionManifest></ImportExportXml>",
             "customizations.xml", "<ImportExportXml><Entities></Entities><EntityMaps></EntityMaps></ImportExportXml>");
 
         private IOrganizationService source { get { return Host.organization(sourceUri); } }
         private IOrganizationService destination { get { return Host.organization(destinationUri); } }
-
-        private static byte[] zip(params string[] namesAndTexts)
-        {
-            MemoryStream stream = new MemoryStream();
-
-            using (ZipOutputStream zipStream = new ZipOutputStream(stream))
-            {
-                for (int index = 0; index < namesAndTexts.Length; index += 2)
-                {
-                    zipStream.PutNextEntry(new ZipEntry(namesAndTexts[index]));
-                    byte[] text = Encoding.UTF8.GetBytes(namesAndTexts[index + 1]);
-                    zipStream.Write(text, 0, text.Length);
-                }
-            }
-            return stream.ToArray();
-        }
 
         private static Entity[] records(IOrganizationService service, string entityName)
         {

@@ -3,7 +3,10 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Xml.Linq;
+
+using ICSharpCode.SharpZipLib.Zip;
 
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
@@ -41,6 +44,22 @@ namespace ConnectIntegrationHub.WebService.Tests
                 entity.Attributes.Add((string)attributes[index], attributes[index + 1]);
             }
             return service.Create(entity);
+        }
+
+        public static byte[] zip(params string[] namesAndTexts)
+        {
+            MemoryStream stream = new MemoryStream();
+
+            using (ZipOutputStream zipStream = new ZipOutputStream(stream))
+            {
+                for (int index = 0; index < namesAndTexts.Length; index += 2)
+                {
+                    zipStream.PutNextEntry(new ZipEntry(namesAndTexts[index]));
+                    byte[] text = Encoding.UTF8.GetBytes(namesAndTexts[index + 1]);
+                    zipStream.Write(text, 0, text.Length);
+                }
+            }
+            return stream.ToArray();
         }
 
         public static XDocument post(string method, NameValueCollection fields)
