@@ -40,7 +40,7 @@ http {
     }
 }
 CONF
-    nginx -c "$run/nginx.conf" -p "$run" &
+    nginx -c "$run/nginx.conf" -p "$run" > "$run/nginx.log" 2>&1 &
     echo $! > "$run/nginx.master.pid"
     for _ in $(seq 60); do
         curl -sf -o /dev/null "$WEBSERVICE_URL" && break

@@ -33,7 +33,7 @@ namespace Microsoft.Crm.Services.Utility
 
         public static ClientCredentials RegisterDevice(Guid applicationId)
         {
-            return register("11" + Guid.NewGuid().ToString("N").Substring(0, 22), Guid.NewGuid().ToString("N"));
+            return register("device" + Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
         }
 
         private static ClientCredentials register(string deviceName, string devicePassword)
