@@ -22,7 +22,7 @@ namespace Microsoft.Xrm.Sdk.Client
 {
     public class OrganizationServiceProxy : IOrganizationService
     {
-        public const string FolderVariable = "CRM_STANDIN_FOLDER";
+        private const string FolderVariable = "CRM_STANDIN_FOLDER";
 
         private readonly string _FileName;
 
