@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Net;
 
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Crm.Sdk.Messages;
@@ -37,18 +38,24 @@ namespace ConnectIntegrationHub.WebService.Tests
             return service.RetrieveMultiple(query).Entities.ToArray();
         }
 
+        // Only an online configuration has an application id
         private Guid configurationRecord(string organizationUri, int installationType)
         {
-            return configuration.create("solnerel_deploymentconfiguration", "solnerel_name", organizationUri,
+            Guid id = configuration.create("solnerel_deploymentconfiguration", "solnerel_name", organizationUri,
                 "solnerel_installationtype", new OptionSetValue(installationType), "solnerel_organizationuri", organizationUri,
-                "solnerel_applicationid", Guid.NewGuid().ToString(), "solnerel_username", "user", "solnerel_password", "password");
+                "solnerel_username", "user", "solnerel_password", "password");
+
+            if (installationType == 2)
+            {
+                configuration.Update(new Entity("solnerel_deploymentconfiguration") { Id = id, Attributes = { { "solnerel_applicationid", Guid.NewGuid().ToString() } } });
+            }
+            return id;
         }
 
         // A synchronization from the source to the (online) destination, with each message its own name
         private Guid synchronization(params object[] attributes)
         {
             Entity synchronization = new Entity("solnerel_deploymentsynchronization");
-            synchronization.Attributes.Add("solnerel_order", 1);
             synchronization.Attributes.Add("solnerel_sourcedeploymentconfigurationid", new EntityReference("solnerel_deploymentconfiguration", configurationRecord(sourceUri, 1)));
             synchronization.Attributes.Add("solnerel_destinationdeploymentconfiguratid", new EntityReference("solnerel_deploymentconfiguration", configurationRecord(destinationUri, 2)));
             synchronization.Attributes.Add("solnerel_prefixes", "new_");
@@ -63,17 +70,30 @@ namespace ConnectIntegrationHub.WebService.Tests
             return configuration.Create(synchronization);
         }
 
-        private Entity[] process(Guid synchronizationId)
+        private static void post(Guid synchronizationId)
         {
             Host.post("processDeploymentSynchronization", new NameValueCollection { { "deploymentSynchronizationId", synchronizationId.ToString() } });
-            return records(source, "solnerel_deploymentsynchronizationlog").OrderBy(log => (int)log.Attributes["solnerel_order"]).ToArray();
+        }
+
+        // The logs of the synchronization, kept in the org that holds it
+        private Entity[] logs(Guid synchronizationId)
+        {
+            return records(configuration, "solnerel_deploymentsynchronizationlog")
+                       .Where(log => ((EntityReference)log.Attributes["solnerel_developmentsynchronizationid"]).Id == synchronizationId)
+                       .OrderBy(log => (int)log.Attributes["solnerel_order"]).ToArray();
+        }
+
+        private Entity[] process(Guid synchronizationId)
+        {
+            post(synchronizationId);
+            return logs(synchronizationId);
         }
 
         [Fact]
         public void deploysTheSolutionsAndCopiesTheEntities()
         {
             source.Execute(new ImportSolutionRequest { CustomizationFile = solutionA });
-            Guid synchronizationId = synchronization("solnerel_solutions", "A,Missing", "solnerel_clear", true);
+            Guid synchronizationId = synchronization("solnerel_order", 1, "solnerel_solutions", "A,Missing", "solnerel_clear", true);
             EntityReference synchronizationReference = new EntityReference("solnerel_deploymentsynchronization", synchronizationId);
             configuration.create("solnerel_deploymententity", "solnerel_order", 1, "solnerel_deploymentsynchronizationid", synchronizationReference,
                 "solnerel_name", "new_thing", "solnerel_excludedattributes", "new_secret", "solnerel_action", new OptionSetValue(1));
@@ -90,15 +110,17 @@ namespace ConnectIntegrationHub.WebService.Tests
             Assert.Equal(new[]
             {
                 "deploymentstarted", "solutionexportstarted - A", "solutionexportcompleted - A", "solutionimportstarted - A", "solutionimportcompleted - A",
-                "solutionexportstarted - Missing", "dataclearstarted - new_other", "dataclearcompleted - new_other", "dataclearstarted - new_thing",
+                "solutionexportstarted - Missing", "The solution Missing does not exist. - Missing", "dataclearstarted - new_other", "dataclearcompleted - new_other", "dataclearstarted - new_thing",
                 "dataclearcompleted - new_thing", "datacopystarted - new_thing", "datacopycompleted - new_thing", "datacopystarted - new_other",
                 "datacopycompleted - new_other", "deploymentcompleted"
             }, logs.Select(log => (string)log.Attributes["solnerel_name"]));
-            Assert.Equal(Enumerable.Range(1, 15), logs.Select(log => (int)log.Attributes["solnerel_order"]));
+            Assert.Equal(Enumerable.Range(1, 16), logs.Select(log => (int)log.Attributes["solnerel_order"]));
             Assert.All(logs, log => Assert.Equal(Host.UserAgent, log.Attributes["solnerel_useragent"]));
-            Assert.All(logs, log => Assert.Equal(synchronizationId, ((EntityReference)log.Attributes["solnerel_developmentsynchronizationid"]).Id));
-            Entity[] attachments = records(source, "annotation");
+            Assert.All(logs, log => Assert.Equal("solnerel_deploymentsynchronization", ((EntityReference)log.Attributes["solnerel_developmentsynchronizationid"]).LogicalName));
+            Assert.Empty(records(source, "solnerel_deploymentsynchronizationlog"));
+            Entity[] attachments = records(configuration, "annotation").Where(attachment => logs.Any(log => log.Id == ((EntityReference)attachment.Attributes["objectid"]).Id)).ToArray();
             Assert.Equal(new[] { logs[2].Id, logs[4].Id }, attachments.Select(attachment => ((EntityReference)attachment.Attributes["objectid"]).Id));
+            Assert.All(attachments, attachment => Assert.Equal("solnerel_deploymentsynchronizationlog", ((EntityReference)attachment.Attributes["objectid"]).LogicalName));
             Assert.All(attachments, attachment => Assert.Equal(Convert.ToBase64String(solutionA), attachment.Attributes["documentbody"]));
 
             Entity copied = Assert.Single(records(destination, "new_thing"));
@@ -115,6 +137,8 @@ namespace ConnectIntegrationHub.WebService.Tests
         {
             source.Execute(new ImportSolutionRequest { CustomizationFile = solutionA });
             Guid synchronizationId = synchronization("solnerel_solutions", "A", "solnerel_includesitemap", true, "solnerel_sitemap", "<SiteMap>Areas</SiteMap>");
+            configuration.create("solnerel_deploymententity", "solnerel_deploymentsynchronizationid", new EntityReference("solnerel_deploymentsynchronization", synchronizationId),
+                "solnerel_name", "new_thing", "solnerel_action", new OptionSetValue(1));
 
             Entity[] logs = process(synchronizationId);
 
@@ -128,8 +152,21 @@ namespace ConnectIntegrationHub.WebService.Tests
             Assert.Equal(new[]
             {
                 "deploymentstarted", "solutionexportstarted - A", "solutionexportcompleted - A", "sitemapstarted - A", "sitemapcompleted - A",
-                "solutionimportstarted - A", "solutionimportcompleted - A", "deploymentcompleted"
+                "solutionimportstarted - A", "solutionimportcompleted - A", "datacopystarted - new_thing", "datacopycompleted - new_thing", "deploymentcompleted"
             }, logs.Select(log => (string)log.Attributes["solnerel_name"]));
+        }
+
+        [Fact]
+        public void aFailedCopyIsNotReportedAsCompleted()
+        {
+            Guid synchronizationId = synchronization("solnerel_order", 1, "solnerel_solutions", "");
+            configuration.create("solnerel_deploymententity", "solnerel_order", 1, "solnerel_deploymentsynchronizationid", new EntityReference("solnerel_deploymentsynchronization", synchronizationId),
+                "solnerel_name", "new_thing", "solnerel_action", new OptionSetValue(2));
+            source.create("new_thing", "new_name", "not in the destination");
+
+            Assert.Throws<WebException>(() => post(synchronizationId));
+
+            Assert.Equal("datacopystarted - new_thing", logs(synchronizationId).Last().Attributes["solnerel_name"]);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Linq;
+using System.ServiceModel.Description;
 using System.Xml.Linq;
 
 using Microsoft.Xrm.Sdk;
@@ -44,6 +45,13 @@ namespace ConnectIntegrationHub.WebService.Tests
             Assert.All(active, entity => Assert.Single(entity.Element(Tempuri + "Attributes").Elements()));
             Assert.Equal(new[] { first }, ids(getEntityData(entityName, "", 1, true)));
             Assert.Equal(new[] { first, second, inactive }, ids(getEntityData(entityName, "", 0, false)));
+        }
+
+        [Fact]
+        public void theServiceContractHasOneGetEntityDataOperation()
+        {
+            Assert.Equal(new[] { "getEntityData", "processDeploymentSynchronization" },
+                         ContractDescription.GetContract(typeof(Service)).Operations.Select(operation => operation.Name).OrderBy(name => name));
         }
     }
 }

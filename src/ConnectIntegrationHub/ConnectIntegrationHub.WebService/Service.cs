@@ -51,19 +51,19 @@ namespace ConnectIntegrationHub.WebService
         [WebGet(ResponseFormat = WebMessageFormat.Json)]
         public void processDeploymentSynchronization(Guid deploymentSynchronizationId)
         {
-            EntityReference deploymentSynchronizationEntityReference = new EntityReference(String.Empty, deploymentSynchronizationId);
+            EntityReference deploymentSynchronizationEntityReference = new EntityReference("solnerel_deploymentsynchronization", deploymentSynchronizationId);
             DeploymentSynchronization deploymentSyncronization = this.DeploymentSynchronizations.Where(p => p.Id == deploymentSynchronizationId).First();
             Configuration sourceEnvironment =     this.Configurations.Where(p => p.Id == deploymentSyncronization.SourceDeploymentConfigurationId).First();
             Configuration destinationEnvironment = this.Configurations.Where(p => p.Id == deploymentSyncronization.DestinationDeploymentconfiguratId).First();
             int order = 1;
 
-            createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DeploymentStartedMessage);
+            createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DeploymentStartedMessage);
 
             foreach (string solution in deploymentSyncronization.Solutions.Split(','))
             {
                 try
                 {
-                    createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.SolutionExportStartedMessage + " - " + solution);
+                    createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.SolutionExportStartedMessage + " - " + solution);
 
                     ExportSolutionRequest exportApplicationSolutionRequest = new ExportSolutionRequest();
                     exportApplicationSolutionRequest.Managed = deploymentSyncronization.Managed;
@@ -73,7 +73,7 @@ namespace ConnectIntegrationHub.WebService
                     System.Byte[] exportedSolution = (System.Byte[])exportApplicationSolutionResponse.ExportSolutionFile;
 
                     createDevelopmentSyncronizationLog(
-                        sourceEnvironment,
+                        this.SolutionDeploymentConfiguration,
                         deploymentSynchronizationEntityReference,
                         order++,
                         deploymentSyncronization.SolutionExportCompletedMessage + " - " + solution,
@@ -87,7 +87,7 @@ namespace ConnectIntegrationHub.WebService
                         string fileName = path.TrimEnd(Path.DirectorySeparatorChar) + ".zip";
 
                         createDevelopmentSyncronizationLog(
-                            sourceEnvironment,
+                            this.SolutionDeploymentConfiguration,
                             deploymentSynchronizationEntityReference,
                             order++,
                             deploymentSyncronization.SiteMapStartedMessage + " - " + solution,
@@ -109,7 +109,7 @@ namespace ConnectIntegrationHub.WebService
 
 
                         createDevelopmentSyncronizationLog(
-                            sourceEnvironment,
+                            this.SolutionDeploymentConfiguration,
                             deploymentSynchronizationEntityReference,
                             order++,
                             deploymentSyncronization.SiteMapCompletedMessage + " - " + solution,
@@ -129,12 +129,12 @@ namespace ConnectIntegrationHub.WebService
 
                     ImportSolutionRequest importSolutionRequest = new ImportSolutionRequest { CustomizationFile = exportedSolution };
 
-                    createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.SolutionImportStartedMessage + " - " + solution);
+                    createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.SolutionImportStartedMessage + " - " + solution);
                     destinationEnvironment.Service.Execute(importSolutionRequest);
 
 
                     createDevelopmentSyncronizationLog(
-                        sourceEnvironment,
+                        this.SolutionDeploymentConfiguration,
                         deploymentSynchronizationEntityReference,
                         order++,
                         deploymentSyncronization.SolutionImportCompletedMessage  + " - " + solution,
@@ -145,7 +145,10 @@ namespace ConnectIntegrationHub.WebService
 
 
                 }
-                catch { }
+                catch (Exception exception)
+                {
+                    createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, exception.Message + " - " + solution);
+                }
             }
 
             List<DeploymentEntity> deploymentSynchronizationEntities = this.SolutionDeploymentEntities.Where(deploymentEntity => deploymentEntity.DeploymentSynchronizationId == deploymentSyncronization.Id).ToList();
@@ -155,26 +158,26 @@ namespace ConnectIntegrationHub.WebService
                 foreach (DeploymentEntity entity in deploymentSynchronizationEntities.OrderByDescending(p => p.Order))
                 {
                     
-                    createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataClearStartedMessage + " - " + entity.Name);
+                    createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataClearStartedMessage + " - " + entity.Name);
                     foreach (Entity record in getEntityData(destinationEnvironment.Service, entity.Name))
                     {
                         try { destinationEnvironment.Service.Delete(entity.Name, record.Id); }
                         catch { }
                     }
 
-                    createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataClearCompletedMessage + " - " + entity.Name);
+                    createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataClearCompletedMessage + " - " + entity.Name);
 
                 }
             }
 
             foreach (DeploymentEntity entity in deploymentSynchronizationEntities.OrderBy(p => p.Order))
             {
-                createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataCopyStartedMessage + " - " + entity.Name);
+                createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataCopyStartedMessage + " - " + entity.Name);
                 copyEntities(deploymentSyncronization, entity, sourceEnvironment, destinationEnvironment);
-                createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataCopyCompletedMessage + " - " + entity.Name);
+                createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataCopyCompletedMessage + " - " + entity.Name);
             }
 
-            createDevelopmentSyncronizationLog(sourceEnvironment, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DeploymentCompletedMessage);
+            createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DeploymentCompletedMessage);
 
         }
 
@@ -190,8 +193,6 @@ namespace ConnectIntegrationHub.WebService
         }
 
 
-        [OperationContract]
-        [WebGet(ResponseFormat = WebMessageFormat.Json)]
         public List<Entity> getEntityData(IOrganizationService service, string entityName, List<string> fieldNames = null, List<ConditionExpression> conditions = null, int? recordCount = null, bool includeStateCode = true)
         {
             List<Entity> entities = new List<Entity>();
@@ -305,10 +306,11 @@ namespace ConnectIntegrationHub.WebService
                     }
                     catch
                     {
+                        throw;
                     }
                 }
             }
-            catch { }
+            catch { throw; }
 
         }
 
@@ -342,7 +344,7 @@ namespace ConnectIntegrationHub.WebService
             {
 
                 IEnumerable<Entity> deploymentSynchronizationList = this.getEntityData(organizationService, "solnerel_deploymentsynchronization")
-                                                      .OrderBy(p => p.Attributes["solnerel_order"]);
+                                                      .OrderBy(p => p.getAttributeInteger("solnerel_order"));
 
 
                 foreach (Entity deploymentSynchronization in deploymentSynchronizationList)
@@ -379,7 +381,7 @@ namespace ConnectIntegrationHub.WebService
 
 
                 var deploymentEntityList = this.getEntityData(organizationService, "solnerel_deploymententity")
-                                          .OrderBy(p => p.Attributes["solnerel_order"]);
+                                          .OrderBy(p => p.getAttributeInteger("solnerel_order"));
 
                 foreach (Entity deploymentSynchronizationEntity in deploymentEntityList)
                 {
@@ -406,7 +408,7 @@ namespace ConnectIntegrationHub.WebService
                                         configuration.getAttributeString("solnerel_name"),
                                         (Configuration.InstallationTypes)configuration.getAttributeOptionSetInteger("solnerel_installationtype").Value,
                                         configuration.getAttributeString("solnerel_organizationuri"),
-                                        new Guid(configuration.getAttributeString("solnerel_applicationid")),
+                                        configuration.getAttributeString("solnerel_applicationid").IsNullOrEmpty() ? (Guid?)null : new Guid(configuration.getAttributeString("solnerel_applicationid")),
                                         configuration.getAttributeString("solnerel_username"),
                                         configuration.getAttributeString("solnerel_password")
                                     ));
@@ -429,7 +431,7 @@ namespace ConnectIntegrationHub.WebService
             log.Attributes.Add("solnerel_name", description);
 
 
-            EntityReference deploymentSyncronizationLogEntityReference = new EntityReference(String.Empty, configuration.Service.Create(log));
+            EntityReference deploymentSyncronizationLogEntityReference = new EntityReference("solnerel_deploymentsynchronizationlog", configuration.Service.Create(log));
 
             if (!Extensions.IsNullOrEmpty(fileName) && fileBytes != null)
             {
