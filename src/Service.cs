@@ -70,28 +70,28 @@ namespace ConnectIntegrationHub.WebService
                     exportApplicationSolutionRequest.SolutionName = solution;
                     ExportSolutionResponse exportApplicationSolutionResponse = (ExportSolutionResponse)sourceEnvironment.Service.Execute(exportApplicationSolutionRequest);
 
-                    System.Byte[] exportedSolution = (System.Byte[])exportApplicationSolutionResponse.ExportSolutionFile;
+                    byte[] exportedSolution = exportApplicationSolutionResponse.ExportSolutionFile;
 
                     createDevelopmentSyncronizationLog(
                         this.SolutionDeploymentConfiguration,
                         deploymentSynchronizationEntityReference,
                         order++,
                         deploymentSyncronization.SolutionExportCompletedMessage + " - " + solution,
-                        solution + ".zip",
+                        solution + FileExtensions.ZipFile,
                         exportedSolution
                     );
 
                     if (deploymentSyncronization.IncludeSiteMap)
                     {
                         string path = Routines.getDirectory(Guid.NewGuid().ToString());
-                        string fileName = path.TrimEnd(Path.DirectorySeparatorChar) + ".zip";
+                        string fileName = path.TrimEnd(Path.DirectorySeparatorChar) + FileExtensions.ZipFile;
 
                         createDevelopmentSyncronizationLog(
                             this.SolutionDeploymentConfiguration,
                             deploymentSynchronizationEntityReference,
                             order++,
                             deploymentSyncronization.SiteMapStartedMessage + " - " + solution,
-                            solution + ".zip",
+                            solution + FileExtensions.ZipFile,
                             exportedSolution
                         );
 
@@ -99,8 +99,8 @@ namespace ConnectIntegrationHub.WebService
 
                         Common.ZipFiles.extract(fileName, path);
 
-                        string fieName = path + "customizations.xml";
-                        string text = File.ReadAllText(fieName).Replace("<EntityMaps>", deploymentSyncronization.SiteMap + "\r\r<EntityMaps>");
+                        string fieName = path + Constants.customizations_Xml_Filename;
+                        string text = File.ReadAllText(fieName).Replace(Constants.EntityMaps_Xml_Tag, deploymentSyncronization.SiteMap + "\r\r" + Constants.EntityMaps_Xml_Tag);
                         File.WriteAllText(fieName, text);
 
                         Common.ZipFiles.create(fileName, path);
@@ -113,7 +113,7 @@ namespace ConnectIntegrationHub.WebService
                             deploymentSynchronizationEntityReference,
                             order++,
                             deploymentSyncronization.SiteMapCompletedMessage + " - " + solution,
-                            solution + ".zip",
+                            solution + FileExtensions.ZipFile,
                             exportedSolution
                         );
 
@@ -138,7 +138,7 @@ namespace ConnectIntegrationHub.WebService
                         deploymentSynchronizationEntityReference,
                         order++,
                         deploymentSyncronization.SolutionImportCompletedMessage  + " - " + solution,
-                        solution + ".zip",
+                        solution + FileExtensions.ZipFile,
                         exportedSolution
                     );
 
@@ -223,7 +223,7 @@ namespace ConnectIntegrationHub.WebService
                 ConditionExpression conditionStatus = new ConditionExpression();
                 conditionStatus.AttributeName = "statecode";
                 conditionStatus.Operator = ConditionOperator.Equal;
-                conditionStatus.Values.Add(0);
+                conditionStatus.Values.Add(StateCodes.Active);
                 filter.Conditions.Add(conditionStatus);
             }
             query.Criteria = filter;
@@ -425,9 +425,9 @@ namespace ConnectIntegrationHub.WebService
             Entity log = new Entity("solnerel_deploymentsynchronizationlog");
             log.Attributes.Add("solnerel_developmentsynchronizationid", deploymentSyncronizationId);
             log.Attributes.Add("solnerel_order", order);
-            log.Attributes.Add("solnerel_useragent", Extensions.IsNullOrEmpty(UserAgent) ? "Unknown" : UserAgent);
-            log.Attributes.Add("solnerel_userhostaddress", Extensions.IsNullOrEmpty(UserHostAddress) ? "Unknown" : UserHostAddress);
-            log.Attributes.Add("solnerel_userhostname", Extensions.IsNullOrEmpty(UserHostName) ? "Unknown" : UserHostName);
+            log.Attributes.Add("solnerel_useragent", Extensions.IsNullOrEmpty(UserAgent) ? Constants.Unknown : UserAgent);
+            log.Attributes.Add("solnerel_userhostaddress", Extensions.IsNullOrEmpty(UserHostAddress) ? Constants.Unknown : UserHostAddress);
+            log.Attributes.Add("solnerel_userhostname", Extensions.IsNullOrEmpty(UserHostName) ? Constants.Unknown : UserHostName);
             log.Attributes.Add("solnerel_name", description);
 
 
@@ -442,7 +442,7 @@ namespace ConnectIntegrationHub.WebService
                 attachment.Attributes.Add("documentbody", System.Convert.ToBase64String(fileBytes));
                 attachment.Attributes.Add("filename", fileName);
                 attachment.Attributes.Add("filesize", fileBytes.Length);
-                attachment.Attributes.Add("mimetype", "application/zip");
+                attachment.Attributes.Add("mimetype", MimeTypes.Zip);
                 attachment.Attributes.Add("objectid", deploymentSyncronizationLogEntityReference);
                 attachment.Attributes.Add("objecttypecode", "solnerel_deploymentsynchronizationlog");
                 configuration.Service.Create(attachment);
@@ -452,9 +452,9 @@ namespace ConnectIntegrationHub.WebService
 
         private void setRequestUserInfo()
         {
-            this.UserAgent = "Unknown";
-            this.UserHostAddress = "Unknown";
-            this.UserHostName = "Unknown";
+            this.UserAgent = Constants.Unknown;
+            this.UserHostAddress = Constants.Unknown;
+            this.UserHostName = Constants.Unknown;
 
             if (HttpContext.Current.Request != null)
             {
@@ -465,8 +465,8 @@ namespace ConnectIntegrationHub.WebService
 
             if (HttpContext.Current.Request.IsLocal)
             {
-                this.UserHostAddress = "Local";
-                this.UserHostName = "Local";
+                this.UserHostAddress = Constants.Local;
+                this.UserHostName = Constants.Local;
             }
         }
 

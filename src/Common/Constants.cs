@@ -2,7 +2,7 @@ namespace ConnectIntegrationHub.WebService.Common
 {
     public class Constants
     {
-        public const string UnKnown                        = "Unknown";
+        public const string Unknown                        = "Unknown";
         public const string Local                          = "Local";
 
         public const string EntityMaps_Xml_Tag = "<EntityMaps>";
