@@ -6,8 +6,6 @@ using System.Linq;
 using System.Web;
 using System.Web.Services;
 
-using Microsoft.Xrm.Sdk.Query;
-
 using ConnectIntegrationHub.WebService.Common;
 
 namespace ConnectIntegrationHub.WebService
@@ -45,15 +43,15 @@ namespace ConnectIntegrationHub.WebService
         public List<Microsoft.Xrm.Sdk.Entity> getEntityData(string entityName, string fieldNames, int recordCount, bool includeStateCode)
         {
             var entities = new List<Microsoft.Xrm.Sdk.Entity>();
-            int? maxRecordCount = recordCount != 0 ? new int?(recordCount) : default(int?);
+            int? maxRecordCount = recordCount != 0 ? recordCount : (int?)null;
 
             if (!fieldNames.IsNullOrEmpty())
             {
-                entities = Service.getEntityData(entityName, fieldNames.Split(',').ToList(), (List<ConditionExpression>)null, maxRecordCount, includeStateCode);
+                entities = Service.getEntityData(entityName, fieldNames.Split(',').ToList(), null, maxRecordCount, includeStateCode);
             }
             else
             {
-                entities = Service.getEntityData(entityName, (List<string>)null, (List<ConditionExpression>)null, maxRecordCount, includeStateCode);
+                entities = Service.getEntityData(entityName, null, null, maxRecordCount, includeStateCode);
             }
 
             return entities;

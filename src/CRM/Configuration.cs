@@ -140,7 +140,7 @@ namespace ConnectIntegrationHub.WebService.CRM
             Uri organizationUri  = new Uri(OrganizationUri.Replace(".crm.", ".api.crm.")+"/XRMServices/2011/Organization.svc", UriKind.Absolute);
 
             _serviceProxy = new OrganizationServiceProxy(organizationUri, homeUri, userCredentials, devicecredentials);
-            _service = (IOrganizationService)_serviceProxy;
+            _service = _serviceProxy;
 
             // Initialize connection
             _service.Execute(new WhoAmIRequest());
