@@ -52,45 +52,45 @@ namespace ConnectIntegrationHub.WebService
         public void processDeploymentSynchronization(Guid deploymentSynchronizationId)
         {
             EntityReference deploymentSynchronizationEntityReference = new EntityReference("solnerel_deploymentsynchronization", deploymentSynchronizationId);
-            DeploymentSynchronization deploymentSyncronization = this.DeploymentSynchronizations.Where(p => p.Id == deploymentSynchronizationId).First();
-            Configuration sourceEnvironment =     this.Configurations.Where(p => p.Id == deploymentSyncronization.SourceDeploymentConfigurationId).First();
-            Configuration destinationEnvironment = this.Configurations.Where(p => p.Id == deploymentSyncronization.DestinationDeploymentconfiguratId).First();
+            DeploymentSynchronization deploymentSynchronization = this.DeploymentSynchronizations.Where(p => p.Id == deploymentSynchronizationId).First();
+            Configuration sourceEnvironment =     this.Configurations.Where(p => p.Id == deploymentSynchronization.SourceDeploymentConfigurationId).First();
+            Configuration destinationEnvironment = this.Configurations.Where(p => p.Id == deploymentSynchronization.DestinationDeploymentconfiguratId).First();
             int order = 1;
 
-            createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DeploymentStartedMessage);
+            createDeploymentSynchronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSynchronization.DeploymentStartedMessage);
 
-            foreach (string solution in deploymentSyncronization.Solutions.Split(','))
+            foreach (string solution in deploymentSynchronization.Solutions.Split(','))
             {
                 try
                 {
-                    createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.SolutionExportStartedMessage + " - " + solution);
+                    createDeploymentSynchronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSynchronization.SolutionExportStartedMessage + " - " + solution);
 
                     ExportSolutionRequest exportApplicationSolutionRequest = new ExportSolutionRequest();
-                    exportApplicationSolutionRequest.Managed = deploymentSyncronization.Managed;
+                    exportApplicationSolutionRequest.Managed = deploymentSynchronization.Managed;
                     exportApplicationSolutionRequest.SolutionName = solution;
                     ExportSolutionResponse exportApplicationSolutionResponse = (ExportSolutionResponse)sourceEnvironment.Service.Execute(exportApplicationSolutionRequest);
 
                     byte[] exportedSolution = exportApplicationSolutionResponse.ExportSolutionFile;
 
-                    createDevelopmentSyncronizationLog(
+                    createDeploymentSynchronizationLog(
                         this.SolutionDeploymentConfiguration,
                         deploymentSynchronizationEntityReference,
                         order++,
-                        deploymentSyncronization.SolutionExportCompletedMessage + " - " + solution,
+                        deploymentSynchronization.SolutionExportCompletedMessage + " - " + solution,
                         solution + FileExtensions.ZipFile,
                         exportedSolution
                     );
 
-                    if (deploymentSyncronization.IncludeSiteMap)
+                    if (deploymentSynchronization.IncludeSiteMap)
                     {
                         string path = Routines.getDirectory(Guid.NewGuid().ToString());
                         string fileName = path.TrimEnd(Path.DirectorySeparatorChar) + FileExtensions.ZipFile;
 
-                        createDevelopmentSyncronizationLog(
+                        createDeploymentSynchronizationLog(
                             this.SolutionDeploymentConfiguration,
                             deploymentSynchronizationEntityReference,
                             order++,
-                            deploymentSyncronization.SiteMapStartedMessage + " - " + solution,
+                            deploymentSynchronization.SiteMapStartedMessage + " - " + solution,
                             solution + FileExtensions.ZipFile,
                             exportedSolution
                         );
@@ -99,20 +99,20 @@ namespace ConnectIntegrationHub.WebService
 
                         Common.ZipFiles.extract(fileName, path);
 
-                        string fieName = path + Constants.customizations_Xml_Filename;
-                        string text = File.ReadAllText(fieName).Replace(Constants.EntityMaps_Xml_Tag, deploymentSyncronization.SiteMap + "\r\r" + Constants.EntityMaps_Xml_Tag);
-                        File.WriteAllText(fieName, text);
+                        string customizationsFileName = path + Constants.customizations_Xml_Filename;
+                        string text = File.ReadAllText(customizationsFileName).Replace(Constants.EntityMaps_Xml_Tag, deploymentSynchronization.SiteMap + "\r\r" + Constants.EntityMaps_Xml_Tag);
+                        File.WriteAllText(customizationsFileName, text);
 
                         Common.ZipFiles.create(fileName, path);
 
                         exportedSolution = File.ReadAllBytes(fileName);
 
 
-                        createDevelopmentSyncronizationLog(
+                        createDeploymentSynchronizationLog(
                             this.SolutionDeploymentConfiguration,
                             deploymentSynchronizationEntityReference,
                             order++,
-                            deploymentSyncronization.SiteMapCompletedMessage + " - " + solution,
+                            deploymentSynchronization.SiteMapCompletedMessage + " - " + solution,
                             solution + FileExtensions.ZipFile,
                             exportedSolution
                         );
@@ -129,15 +129,15 @@ namespace ConnectIntegrationHub.WebService
 
                     ImportSolutionRequest importSolutionRequest = new ImportSolutionRequest { CustomizationFile = exportedSolution };
 
-                    createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.SolutionImportStartedMessage + " - " + solution);
+                    createDeploymentSynchronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSynchronization.SolutionImportStartedMessage + " - " + solution);
                     destinationEnvironment.Service.Execute(importSolutionRequest);
 
 
-                    createDevelopmentSyncronizationLog(
+                    createDeploymentSynchronizationLog(
                         this.SolutionDeploymentConfiguration,
                         deploymentSynchronizationEntityReference,
                         order++,
-                        deploymentSyncronization.SolutionImportCompletedMessage  + " - " + solution,
+                        deploymentSynchronization.SolutionImportCompletedMessage  + " - " + solution,
                         solution + FileExtensions.ZipFile,
                         exportedSolution
                     );
@@ -147,37 +147,37 @@ namespace ConnectIntegrationHub.WebService
                 }
                 catch (Exception exception)
                 {
-                    createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, exception.Message + " - " + solution);
+                    createDeploymentSynchronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, exception.Message + " - " + solution);
                 }
             }
 
-            List<DeploymentEntity> deploymentSynchronizationEntities = this.SolutionDeploymentEntities.Where(deploymentEntity => deploymentEntity.DeploymentSynchronizationId == deploymentSyncronization.Id).ToList();
+            List<DeploymentEntity> deploymentSynchronizationEntities = this.SolutionDeploymentEntities.Where(deploymentEntity => deploymentEntity.DeploymentSynchronizationId == deploymentSynchronization.Id).ToList();
 
-            if (deploymentSyncronization.Clear)
+            if (deploymentSynchronization.Clear)
             {
                 foreach (DeploymentEntity entity in deploymentSynchronizationEntities.OrderByDescending(p => p.Order))
                 {
                     
-                    createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataClearStartedMessage + " - " + entity.Name);
+                    createDeploymentSynchronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSynchronization.DataClearStartedMessage + " - " + entity.Name);
                     foreach (Entity record in getEntityData(destinationEnvironment.Service, entity.Name))
                     {
                         try { destinationEnvironment.Service.Delete(entity.Name, record.Id); }
                         catch { }
                     }
 
-                    createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataClearCompletedMessage + " - " + entity.Name);
+                    createDeploymentSynchronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSynchronization.DataClearCompletedMessage + " - " + entity.Name);
 
                 }
             }
 
             foreach (DeploymentEntity entity in deploymentSynchronizationEntities.OrderBy(p => p.Order))
             {
-                createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataCopyStartedMessage + " - " + entity.Name);
-                copyEntities(deploymentSyncronization, entity, sourceEnvironment, destinationEnvironment);
-                createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DataCopyCompletedMessage + " - " + entity.Name);
+                createDeploymentSynchronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSynchronization.DataCopyStartedMessage + " - " + entity.Name);
+                copyEntities(deploymentSynchronization, entity, sourceEnvironment, destinationEnvironment);
+                createDeploymentSynchronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSynchronization.DataCopyCompletedMessage + " - " + entity.Name);
             }
 
-            createDevelopmentSyncronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSyncronization.DeploymentCompletedMessage);
+            createDeploymentSynchronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSynchronization.DeploymentCompletedMessage);
 
         }
 
@@ -258,12 +258,12 @@ namespace ConnectIntegrationHub.WebService
         }
 
 
-        private void copyEntities(DeploymentSynchronization deploymentSyncronization, DeploymentEntity deploymentEntity, Configuration sourceConfiguration, Configuration destinationConfiguration,  List<ConditionExpression> conditions = null)
+        private void copyEntities(DeploymentSynchronization deploymentSynchronization, DeploymentEntity deploymentEntity, Configuration sourceConfiguration, Configuration destinationConfiguration,  List<ConditionExpression> conditions = null)
         {
             IOrganizationService sourceService = sourceConfiguration.Service;
             IOrganizationService destinationService = destinationConfiguration.Service;
 
-            string[] prefixes = deploymentSyncronization.Prefixes.Split(',');
+            string[] prefixes = deploymentSynchronization.Prefixes.Split(',');
             string[] excludedAttributes = deploymentEntity.ExcludedAttributes.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
             try
@@ -420,10 +420,10 @@ namespace ConnectIntegrationHub.WebService
 
 
 
-        private void createDevelopmentSyncronizationLog(Configuration configuration, EntityReference deploymentSyncronizationId, int order, string description, string fileName = null, byte[] fileBytes = null)
+        private void createDeploymentSynchronizationLog(Configuration configuration, EntityReference deploymentSynchronizationEntityReference, int order, string description, string fileName = null, byte[] fileBytes = null)
         {
             Entity log = new Entity("solnerel_deploymentsynchronizationlog");
-            log.Attributes.Add("solnerel_developmentsynchronizationid", deploymentSyncronizationId);
+            log.Attributes.Add("solnerel_developmentsynchronizationid", deploymentSynchronizationEntityReference);
             log.Attributes.Add("solnerel_order", order);
             log.Attributes.Add("solnerel_useragent", Extensions.IsNullOrEmpty(UserAgent) ? Constants.Unknown : UserAgent);
             log.Attributes.Add("solnerel_userhostaddress", Extensions.IsNullOrEmpty(UserHostAddress) ? Constants.Unknown : UserHostAddress);
@@ -431,7 +431,7 @@ namespace ConnectIntegrationHub.WebService
             log.Attributes.Add("solnerel_name", description);
 
 
-            EntityReference deploymentSyncronizationLogEntityReference = new EntityReference("solnerel_deploymentsynchronizationlog", configuration.Service.Create(log));
+            EntityReference deploymentSynchronizationLogEntityReference = new EntityReference("solnerel_deploymentsynchronizationlog", configuration.Service.Create(log));
 
             if (!Extensions.IsNullOrEmpty(fileName) && fileBytes != null)
             {
@@ -443,7 +443,7 @@ namespace ConnectIntegrationHub.WebService
                 attachment.Attributes.Add("filename", fileName);
                 attachment.Attributes.Add("filesize", fileBytes.Length);
                 attachment.Attributes.Add("mimetype", MimeTypes.Zip);
-                attachment.Attributes.Add("objectid", deploymentSyncronizationLogEntityReference);
+                attachment.Attributes.Add("objectid", deploymentSynchronizationLogEntityReference);
                 attachment.Attributes.Add("objecttypecode", "solnerel_deploymentsynchronizationlog");
                 configuration.Service.Create(attachment);
             }
