@@ -54,7 +54,7 @@ namespace ConnectIntegrationHub.WebService
             EntityReference deploymentSynchronizationEntityReference = new EntityReference("solnerel_deploymentsynchronization", deploymentSynchronizationId);
             DeploymentSynchronization deploymentSynchronization = this.DeploymentSynchronizations.Where(p => p.Id == deploymentSynchronizationId).First();
             Configuration sourceEnvironment =     this.Configurations.Where(p => p.Id == deploymentSynchronization.SourceDeploymentConfigurationId).First();
-            Configuration destinationEnvironment = this.Configurations.Where(p => p.Id == deploymentSynchronization.DestinationDeploymentconfiguratId).First();
+            Configuration destinationEnvironment = this.Configurations.Where(p => p.Id == deploymentSynchronization.DestinationDeploymentConfigurationId).First();
             int order = 1;
 
             createDeploymentSynchronizationLog(this.SolutionDeploymentConfiguration, deploymentSynchronizationEntityReference, order++, deploymentSynchronization.DeploymentStartedMessage);
@@ -353,7 +353,7 @@ namespace ConnectIntegrationHub.WebService
                     {
                         Id = deploymentSynchronization.Id,
                         SourceDeploymentConfigurationId = deploymentSynchronization.getAttributeEntityReference("solnerel_sourcedeploymentconfigurationid").Id,
-                        DestinationDeploymentconfiguratId = deploymentSynchronization.getAttributeEntityReference("solnerel_destinationdeploymentconfiguratid").Id,
+                        DestinationDeploymentConfigurationId = deploymentSynchronization.getAttributeEntityReference("solnerel_destinationdeploymentconfiguratid").Id,
                         Order = deploymentSynchronization.getAttributeInteger("solnerel_order"),
                         Name = deploymentSynchronization.getAttributeString("solnerel_name"),
                         Solutions = deploymentSynchronization.getAttributeString("solnerel_solutions"),

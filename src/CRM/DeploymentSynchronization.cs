@@ -10,7 +10,7 @@ namespace ConnectIntegrationHub.WebService.CRM
         public int? Order { get; set; }
         public string Name { get; set; }
         public Guid SourceDeploymentConfigurationId { get; set; }
-        public Guid DestinationDeploymentconfiguratId { get; set; }
+        public Guid DestinationDeploymentConfigurationId { get; set; }
         public string Prefixes { get; set; }
         public string Solutions { get; set; }
         public bool Managed { get; set; }

@@ -17,7 +17,7 @@ namespace ConnectIntegrationHub.WebService.Common
     {
         public const int baseYear = 2000;
 
-        public static DateTime? getDateTimeFromString(bool monthDayYearFormat = false, bool FourDigitYear = false, string stringValue = null)
+        public static DateTime? getDateTimeFromString(bool monthDayYearFormat = false, bool fourDigitYear = false, string stringValue = null)
         {
             if (String.IsNullOrEmpty(stringValue))
             {
@@ -29,7 +29,7 @@ namespace ConnectIntegrationHub.WebService.Common
                                     Convert.ToInt32(stringValue.Substring(0, 2), CultureInfo.CurrentCulture),
                                     Convert.ToInt32(stringValue.Substring(2, 2), CultureInfo.CurrentCulture));
             }
-            else if (FourDigitYear)
+            else if (fourDigitYear)
             {
                 return new DateTime(Convert.ToInt32(stringValue.Substring(0, 4), CultureInfo.CurrentCulture),
                                     Convert.ToInt32(stringValue.Substring(4, 2), CultureInfo.CurrentCulture),
