@@ -266,51 +266,40 @@ namespace ConnectIntegrationHub.WebService
             string[] prefixes = deploymentSynchronization.Prefixes.Split(',');
             string[] excludedAttributes = deploymentEntity.ExcludedAttributes.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-            try
+            foreach (Entity sourceEntity in this.getEntityData(sourceService, deploymentEntity.Name, null, conditions))
             {
-                foreach (Entity sourceEntity in this.getEntityData(sourceService, deploymentEntity.Name, null, conditions))
+                Entity destinationEntity = new Entity(deploymentEntity.Name);
+                destinationEntity.Id = sourceEntity.Id;
+
+                foreach (KeyValuePair<string, object> attribute in sourceEntity.Attributes)
                 {
-                    Entity destinationEntity = new Entity(deploymentEntity.Name);
-                    destinationEntity.Id = sourceEntity.Id;
-
-                    foreach (KeyValuePair<string, object> attribute in sourceEntity.Attributes)
+                   
+                    if (prefixes
+                                .Where(prefix => (attribute.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))).Any()
+                        )
                     {
-                       
-                        if (prefixes
-                                    .Where(prefix => (attribute.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))).Any()
-                            )
+                        if (!excludedAttributes
+                                .Where(excludedAttribute => (attribute.Key.StartsWith(excludedAttribute, StringComparison.OrdinalIgnoreCase))).Any()
+                        )
                         {
-                            if (!excludedAttributes
-                                    .Where(excludedAttribute => (attribute.Key.StartsWith(excludedAttribute, StringComparison.OrdinalIgnoreCase))).Any()
-                            )
-                            {
-                                destinationEntity.Attributes.Add(attribute);
-                            }
-
-
+                            destinationEntity.Attributes.Add(attribute);
                         }
-                    }
 
-                    try
-                    {
-                        
-                            if (deploymentEntity.Action == DeploymentEntity.Actions.Create)
-                            {
-                                destinationService.Create(destinationEntity);
-                            }
-                            else if (deploymentEntity.Action == DeploymentEntity.Actions.Update)
-                            {
-                                destinationService.Update(destinationEntity);
-                            }
-                        
-                    }
-                    catch
-                    {
-                        throw;
+
                     }
                 }
+
+                
+                if (deploymentEntity.Action == DeploymentEntity.Actions.Create)
+                {
+                    destinationService.Create(destinationEntity);
+                }
+                else if (deploymentEntity.Action == DeploymentEntity.Actions.Update)
+                {
+                    destinationService.Update(destinationEntity);
+                }
+                
             }
-            catch { throw; }
 
         }
 
